@@ -16,6 +16,8 @@ namespace ECAT_FWDOWNLOAD
         const byte cACK = 0x06;
         const byte cNAK = 0x07;
         const int iComDefaultTimeout = 2000;
+        // Mono's SerialPort neither raises DataReceived on Linux nor implements DiscardNull.
+        static readonly bool COM_ON_MONO = Type.GetType("Mono.Runtime") != null;
 
         [DllImport("user32.dll", SetLastError = true)]
         static extern bool EnableWindow(IntPtr hwnd, bool enable);
@@ -275,9 +277,33 @@ namespace ECAT_FWDOWNLOAD
 	            0x6E17, 0x7E36, 0x4E55, 0x5E74, 0x2E93, 0x3EB2, 0x0ED1, 0x1EF0
         };
             this.sPort.DataReceived += new SerialDataReceivedEventHandler(COM_DataReceivedFromDevice);
+            if (COM_ON_MONO)
+            {
+                new Thread(COM_PollDataReceived) { IsBackground = true }.Start();
+            }
             this.COM_Inputbuffer = new byte[256];
             this.COM_InputbufferPtr = 0;
             this.comTimeout = iComDefaultTimeout;
+        }
+        /// <summary>
+        /// Under Mono this background thread calls the handler whenever bytes wait on the open
+        /// port, as DataReceived does on Windows.
+        /// </summary>
+        private void COM_PollDataReceived()
+        {
+            while (true)
+            {
+                try
+                {
+                    if (this.sPort.IsOpen && this.sPort.BytesToRead > 0)
+                    {
+                        COM_DataReceivedFromDevice(this.sPort, null);
+                        continue;
+                    }
+                }
+                catch { } // the port was closed meanwhile
+                Thread.Sleep(1);
+            }
         }
         private UInt32 CRC_CalcNewCRC16(UInt32 crc16, UInt32 value)
         {
@@ -309,12 +335,12 @@ namespace ECAT_FWDOWNLOAD
             // until all bytes are sent.
             this.sPort.BaudRate = 115200;
             this.sPort.PortName = "COM" + comportno.ToString();
-            this.sPort.DiscardNull = false;
+            if (!COM_ON_MONO) { this.sPort.DiscardNull = false; }
             this.sPort.DataBits = 8;
             this.sPort.StopBits = StopBits.One;
             this.sPort.Parity = Parity.None;
             this.sPort.Handshake = Handshake.None;
-            this.sPort.DiscardNull = false;
+            if (!COM_ON_MONO) { this.sPort.DiscardNull = false; }
             this.sPort.ReadBufferSize = 256;
             this.sPort.WriteBufferSize = 256;
             this.sPort.WriteTimeout = -1;
@@ -830,6 +856,7 @@ namespace ECAT_FWDOWNLOAD
         }
         private void GUI_SetYellowStatusText(string statustext)
         {
+            tsStatus1.BackColor = Color.Yellow;
             GUI_SetStatusText(statustext);
         }
         private void GUI_SetGreenStatusText(string statustext)
