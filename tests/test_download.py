@@ -1,0 +1,152 @@
+"""Each job of the download tool, run as a user runs it: the built program under mono and
+xvfb-run, with stubs/device.py linked as COM3 in a fresh directory."""
+import os
+import signal
+import subprocess
+import sys
+import time
+from pathlib import Path
+
+import pytest
+
+ROOT = Path(__file__).resolve().parent.parent
+EXE = ROOT / 'bin' / 'Release' / 'net48' / 'ECAT_FWDOWNLOAD.exe'
+STUBS = ROOT / 'stubs'
+BOUND = 120  # seconds; the machines are shared and noisy
+
+
+class Run:
+    def __init__(self, directory, size, device_options, arguments):
+        self.directory = directory
+        self.firmware = os.urandom(size) if size is not None else None
+        if self.firmware is not None:
+            (directory / 'FW.BIN').write_bytes(self.firmware)
+        self.device_log = directory / 'device.log'
+        self.device = subprocess.Popen(
+            [sys.executable, STUBS / 'device.py', directory, '--com', '3',
+             '--image', directory / 'RECEIVED.BIN', *device_options],
+            stdout=self.device_log.open('w'), stderr=subprocess.STDOUT)
+        self.wait_until(lambda: 'listening' in self.device_lines(all=True))
+        environment = dict(os.environ, LD_PRELOAD=str(STUBS / 'libserialline.so'),
+                           LD_LIBRARY_PATH=str(STUBS))
+        self.output = directory / 'program.out'
+        self.program = subprocess.Popen(
+            ['xvfb-run', '-a', 'mono', EXE, 'com=3', 'firmware=FW.BIN', 'logfile=LOG.TXT',
+             *arguments],
+            cwd=directory, env=environment, stdout=self.output.open('w'),
+            stderr=subprocess.STDOUT, start_new_session=True)
+
+    def device_lines(self, all=False):
+        text = self.device_log.read_text()
+        return text if all else text.splitlines()[1:]
+
+    def wait_until(self, condition):
+        deadline = time.time() + BOUND
+        while not condition():
+            assert time.time() < deadline, 'timed out'
+            time.sleep(0.2)
+
+    def exit_code(self):
+        return self.program.wait(BOUND)
+
+    def log(self):
+        return (self.directory / 'LOG.TXT').read_text().splitlines()
+
+    def received(self):
+        return (self.directory / 'RECEIVED.BIN').read_bytes()
+
+    def blocks(self):
+        return [line.split(' -> ')[0].split(' ', 3)[3] for line in self.device_lines()
+                if ' block ' in line]
+
+    def still_running_after(self, seconds):
+        time.sleep(seconds)
+        return self.program.poll() is None
+
+    def stop(self):
+        for process in (self.program, self.device):
+            if process.poll() is None:
+                if process is self.program:
+                    os.killpg(process.pid, signal.SIGTERM)
+                else:
+                    process.terminate()
+                process.wait(BOUND)
+
+
+@pytest.fixture
+def run(tmp_path):
+    runs = []
+
+    def start(size=450, device=(), arguments=()):
+        runs.append(Run(tmp_path, size, device, arguments))
+        return runs[-1]
+    yield start
+    for started in runs:
+        started.stop()
+
+
+@pytest.mark.parametrize('size, blocks', [
+    (450, ['offset=0 size=200 last=0', 'offset=200 size=200 last=0',
+           'offset=400 size=50 last=1']),
+    (400, ['offset=0 size=200 last=0', 'offset=200 size=200 last=1']),
+])
+def test_download_and_programming_succeed(run, size, blocks):
+    download = run(size)
+    assert download.exit_code() == 0
+    log = download.log()
+    assert 'C3Device = C3S063V2F10I31T30' in log
+    assert 'FileSize=%dbytes' % size in log
+    assert log[-1].startswith('Download succesfully finished')
+    assert download.received() == download.firmware
+    assert download.blocks() == blocks
+
+
+@pytest.mark.parametrize('arguments, headers', [
+    (['adr=5'], {'C5', 'D5'}),
+    (['adr=5', 'usegateway'], {'C7', 'D7'}),
+])
+def test_addressed_download(run, arguments, headers):
+    download = run(device=['--adr', '5'], arguments=arguments)
+    assert download.exit_code() == 0
+    lines = download.device_lines()
+    assert lines[0] == 'read 5o1.2 -> C3S063V2*'
+    assert 'C3Device = C3S063V2F10I31T30' in download.log()
+    assert {line[:2] for line in lines if not line.startswith('read')} == headers
+    assert download.received() == download.firmware
+
+
+def test_programming_fails(run):
+    download = run(device=['--faulty-flash'])
+    assert download.exit_code() == 2
+    assert download.log()[-1] == 'ERROR: programming failed'
+
+
+@pytest.mark.parametrize('size, device, last_seen', [
+    (None, [], None),
+    (450, ['--type2', 'F10T30'], 'read o1.9'),
+    (450, ['--flash-size', '400'], 'init'),
+])
+def test_run_halts_with_window_open(run, size, device, last_seen):
+    halted = run(size, device)
+    if last_seen:
+        halted.wait_until(lambda: last_seen in halted.device_lines(all=True))
+    assert halted.still_running_after(8)
+    lines = halted.device_lines()
+    if last_seen is None:
+        assert lines == []
+    elif last_seen == 'init':
+        assert lines[-1] == 'D4 init adr=- size=450 name=FW.BIN -> NAK FF14'
+    else:
+        assert all(line.startswith('read') for line in lines)
+
+
+def test_calling_program_window_is_locked_and_unlocked(run):
+    caller = subprocess.Popen(['sleep', str(BOUND)])
+    try:
+        download = run(arguments=['prc=%d' % caller.pid])
+        assert download.exit_code() == 0
+    finally:
+        caller.kill()
+    calls = [line for line in download.output.read_text().splitlines()
+             if line.startswith('EnableWindow')]
+    assert [call.split(', ')[1] for call in calls] == ['0)', '1)']
