@@ -54,14 +54,11 @@ class Drive:
     def read_object(self, line):
         match = re.fullmatch(r'(\d*)o(\d+\.\d+)', line)
         if not match:
-            return None, 'unknown'
+            return None
         address, key = match.groups()
-        if address and int(address) != self.options.adr:
-            return None, 'not mine'
-        if key not in self.objects:
-            return None, 'no object'
-        value = self.objects[key] + ('*' if address else '')
-        return (value + '\r').encode('latin-1'), value
+        if (address and int(address) != self.options.adr) or key not in self.objects:
+            return None
+        return (self.objects[key] + ('*' if address else '') + '\r').encode('latin-1')
 
     def frame(self, frame, headerlen):
         address = frame[1] if headerlen == 2 else None
@@ -174,7 +171,7 @@ def main():
                         break
                     command = buffer[:end].decode('latin-1')
                     buffer = buffer[end + 1:]
-                    answer, detail = drive.read_object(command)
+                    answer = drive.read_object(command)
                     line = 'read %s' % command
                 if answer is not None:
                     os.write(master, answer)

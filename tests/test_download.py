@@ -26,7 +26,7 @@ class Run:
             [sys.executable, STUBS / 'device.py', directory, '--com', '3',
              '--image', directory / 'RECEIVED.BIN', *device_options],
             stdout=self.device_log.open('w'), stderr=subprocess.STDOUT)
-        self.wait_until(lambda: 'listening' in self.device_lines(all=True))
+        self.wait_until(lambda: 'listening' in self.device_log.read_text())
         environment = dict(os.environ, LD_PRELOAD=str(STUBS / 'libserialline.so'),
                            LD_LIBRARY_PATH=str(STUBS))
         self.output = directory / 'program.out'
@@ -36,9 +36,8 @@ class Run:
             cwd=directory, env=environment, stdout=self.output.open('w'),
             stderr=subprocess.STDOUT, start_new_session=True)
 
-    def device_lines(self, all=False):
-        text = self.device_log.read_text()
-        return text if all else text.splitlines()[1:]
+    def device_lines(self):
+        return self.device_log.read_text().splitlines()[1:]
 
     def wait_until(self, condition):
         deadline = time.time() + BOUND
@@ -64,13 +63,12 @@ class Run:
         return self.program.poll() is None
 
     def stop(self):
-        for process in (self.program, self.device):
-            if process.poll() is None:
-                if process is self.program:
-                    os.killpg(process.pid, signal.SIGTERM)
-                else:
-                    process.terminate()
-                process.wait(BOUND)
+        if self.program.poll() is None:
+            os.killpg(self.program.pid, signal.SIGTERM)
+            self.program.wait(BOUND)
+        if self.device.poll() is None:
+            self.device.terminate()
+            self.device.wait(BOUND)
 
 
 @pytest.fixture
@@ -129,7 +127,7 @@ def test_programming_fails(run):
 def test_run_halts_with_window_open(run, size, device, last_seen):
     halted = run(size, device)
     if last_seen:
-        halted.wait_until(lambda: last_seen in halted.device_lines(all=True))
+        halted.wait_until(lambda: last_seen in halted.device_log.read_text())
     assert halted.still_running_after(8)
     lines = halted.device_lines()
     if last_seen is None:
