@@ -129,6 +129,7 @@ namespace ECAT_FWDOWNLOAD
             if (!File.Exists(FW_FilePath))
             {
                 GUI_SetRedStatusText("ERROR: firmware file not found");
+                Environment.ExitCode = 1;
                 return;
             }
 
@@ -157,6 +158,7 @@ namespace ECAT_FWDOWNLOAD
                 else
                 {
                     GUI_SetRedStatusText("ERROR: no ETHERCAT device found");
+                    Environment.ExitCode = 1;
                 }
 
                 string _fwver1 = COM_RD_OBJ(0x0001, 0x0008, out r11_result);
@@ -167,6 +169,7 @@ namespace ECAT_FWDOWNLOAD
             {
                 GUI_SetRedStatusText("ERROR: could not open com port " +
                     this.COM_PORTNO.ToString());
+                Environment.ExitCode = 1;
             }
 
         }
@@ -226,13 +229,15 @@ namespace ECAT_FWDOWNLOAD
         }
         /// <summary>
         /// Called before each send so the handler parses the reply in the matching mode from buffer
-        /// position 0. It clears 256 bytes, the size of COM_Inputbuffer.
+        /// position 0 and the wait ignores a signal left from an earlier reply. It clears 256
+        /// bytes, the size of COM_Inputbuffer.
         /// </summary>
         public void COM_ResetAnswerVars(COM_MODE commode)
         {
             this.comMode = commode;
             this.comCurrentAnswer = "";
             this.COM_InputbufferPtr = 0;
+            COM_WarteAufAntwort.Reset();
             for (int i = 0; i < 256; i++)
             {
                 this.COM_Inputbuffer[i] = 0x00;
@@ -472,9 +477,10 @@ namespace ECAT_FWDOWNLOAD
                 // text.
                 this.comCurrentAnswer +=
                     CONV_BUFFER_TO_STR(this.COM_Inputbuffer, i, count);
-                // The whole buffer is scanned, so a CR anywhere in the reply so far completes the
-                // answer.
-                if (BufferContains_CR(this.COM_Inputbuffer, this.COM_InputbufferPtr))
+                // The answer completes with the first CR of the reply; bytes after it, such as a
+                // later LF, do not signal again.
+                if (BufferContains_CR(this.COM_Inputbuffer, this.COM_InputbufferPtr) &&
+                    !BufferContains_CR(this.COM_Inputbuffer, i))
                 {
                     this.comLastAnswer = this.comCurrentAnswer;
                     COM_WarteAufAntwort.Set();
@@ -922,7 +928,7 @@ namespace ECAT_FWDOWNLOAD
 
             // show and log file name and size
             LOG_AddText("FirmwareFilepath=" + FW_FilePath);
-            // The file stays open until the block loop has finished.
+            // The file stays open until the block loop has finished or a command fails.
             FW_FileStream = File.Open(FW_FilePath, FileMode.Open);
             FW_FileSize = (int)(FW_FileStream.Length);
             LOG_AddText("FileSize=" + FW_FileSize.ToString() + "bytes");
@@ -934,18 +940,21 @@ namespace ECAT_FWDOWNLOAD
             if (!COM_SendFlashDownloadStartCommand())
             {
                 LOG_AddErrorTextTryAgain();
+                FW_FileStream.Close();
                 return false;
             }
             GUI_SetYellowStatusText("# INIT 2  File download command");
             if (!COM_ECAT_InitFileDownloadCommand())
             {
                 LOG_AddErrorTextTryAgain();
+                FW_FileStream.Close();
                 return false;
             }
             GUI_SetYellowStatusText("# INIT 3  Check file download command");
             if (!COM_ECAT_CheckFileDownloadCommand())
             {
                 LOG_AddErrorTextTryAgain();
+                FW_FileStream.Close();
                 return false;
             }
             int offs = 0;
@@ -985,6 +994,7 @@ namespace ECAT_FWDOWNLOAD
                 if (!COM_ECAT_FileBlockDownloadCommand(buffer, buflen, lastblock, ncounter, offs))
                 {
                     LOG_AddErrorText(comLastC3ErrorStr);
+                    FW_FileStream.Close();
                     return false;
                 }
                 offs += buflen;
@@ -1055,6 +1065,10 @@ namespace ECAT_FWDOWNLOAD
                 {
                     GUI_SetRedStatusText("ERROR: download failed");
                     Environment.ExitCode = 1;
+                    LOG_SaveLog();
+                    LOG_AddText("");
+                    LOG_AddText("Closing..");
+                    TIMER_Start(100, 2000);
                 }
                 return;
             }

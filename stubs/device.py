@@ -12,6 +12,7 @@ import re
 import select
 import signal
 import sys
+import time
 import tty
 
 ACK, NAK = 0x06, 0x07
@@ -136,6 +137,8 @@ def main():
     parser.add_argument('--program-polls', type=int, default=2,
                         help='end commands answered with NAK FF23 before programming ends')
     parser.add_argument('--faulty-flash', action='store_true')
+    parser.add_argument('--late-lf', action='store_true',
+                        help='an LF follows the CR of each object reply 50 ms later')
     parser.add_argument('--image', help='file that gets the received image')
     options = parser.parse_args()
 
@@ -175,6 +178,9 @@ def main():
                     line = 'read %s' % command
                 if answer is not None:
                     os.write(master, answer)
+                    if options.late_lf and line.startswith('read'):
+                        time.sleep(0.05)
+                        os.write(master, b'\n')
                 print('%s -> %s' % (' '.join(line.split()), answer_text(answer)), flush=True)
     finally:
         os.remove(link)

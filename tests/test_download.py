@@ -8,6 +8,7 @@ import time
 from pathlib import Path
 
 import pytest
+from Xlib import X, display, protocol
 
 ROOT = Path(__file__).resolve().parent.parent
 EXE = ROOT / 'bin' / 'Release' / 'net48' / 'ECAT_FWDOWNLOAD.exe'
@@ -61,6 +62,22 @@ class Run:
     def still_running_after(self, seconds):
         time.sleep(seconds)
         return self.program.poll() is None
+
+    def close_window(self):
+        """Sends the program's window the request that a window manager's close button sends."""
+        mono = subprocess.check_output(['pgrep', '-s', str(self.program.pid), 'mono']).split()[0]
+        environment = dict(entry.split('=', 1) for entry in
+                           Path('/proc/%s/environ' % mono.decode()).read_text().split('\0')
+                           if '=' in entry)
+        os.environ['XAUTHORITY'] = environment['XAUTHORITY']
+        screen = display.Display(environment['DISPLAY'])
+        delete = screen.intern_atom('WM_DELETE_WINDOW')
+        for window in screen.screen().root.query_tree().children:
+            if (window.get_wm_name() or '').startswith('ECAT_FWDOWNLOAD'):
+                window.send_event(protocol.event.ClientMessage(
+                    window=window, client_type=screen.intern_atom('WM_PROTOCOLS'),
+                    data=(32, [delete, X.CurrentTime, 0, 0, 0])))
+        screen.close()
 
     def stop(self):
         if self.program.poll() is None:
@@ -119,10 +136,17 @@ def test_programming_fails(run):
     assert download.log()[-1] == 'ERROR: programming failed'
 
 
+@pytest.mark.parametrize('device', [['--flash-size', '400'], ['--flash-size', '400', '--late-lf']])
+def test_refused_download_closes_with_exit_code_1(run, device):
+    failed = run(device=device)
+    assert failed.exit_code() == 1
+    assert failed.device_lines()[-1] == 'D4 init adr=- size=450 name=FW.BIN -> NAK FF14'
+    assert failed.log()[-1] == 'ERROR: download failed'
+
+
 @pytest.mark.parametrize('size, device, last_seen', [
     (None, [], None),
     (450, ['--type2', 'F10T30'], 'read o1.9'),
-    (450, ['--flash-size', '400'], 'init'),
 ])
 def test_run_halts_with_window_open(run, size, device, last_seen):
     halted = run(size, device)
@@ -132,10 +156,10 @@ def test_run_halts_with_window_open(run, size, device, last_seen):
     lines = halted.device_lines()
     if last_seen is None:
         assert lines == []
-    elif last_seen == 'init':
-        assert lines[-1] == 'D4 init adr=- size=450 name=FW.BIN -> NAK FF14'
     else:
         assert all(line.startswith('read') for line in lines)
+    halted.close_window()
+    assert halted.exit_code() == 1
 
 
 def test_calling_program_window_is_locked_and_unlocked(run):
