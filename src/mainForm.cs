@@ -63,20 +63,19 @@ namespace ECAT_FWDOWNLOAD
             this.LogFilepath = "";
             this.NoHaltOnError = false;
 
-            this.Text = System.Windows.Forms.Application.ProductName.ToString()
-                + " V" + System.Windows.Forms.Application.ProductVersion.ToString()
-                + "  <<" + SystemInformation.UserName.ToString()
-                + "/" + Environment.MachineName.ToString()
+            this.Text = System.Windows.Forms.Application.ProductName
+                + " V" + System.Windows.Forms.Application.ProductVersion
+                + "  <<" + SystemInformation.UserName
+                + "/" + Environment.MachineName
                 + ">> "
                 + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
 
-            int lenargs = ProgramArgs.Length;
             this.COM_USE_GATEWAY = false;
 
             // Arguments are upper-cased and matched with Contains; the first key found, in this
             // order, wins. Values are taken from a fixed offset, so each key must start its
             // argument, e.g. "com=3" sets COM_PORTNO to 3.
-            for (int i = 0; i < lenargs; i++)
+            for (int i = 0; i < ProgramArgs.Length; i++)
             {
                 String arg = ProgramArgs[i].ToUpper();
                 if (arg.Contains("COM="))
@@ -187,7 +186,7 @@ namespace ECAT_FWDOWNLOAD
             foreach(byte c in buffer.Skip(offset).Take(buflen))
             {
                 // Each byte becomes two hex digits and a space, e.g. {0x05, 0xA0} gives "05 A0 ".
-                returnstr += string.Format("{0:X2} ", Convert.ToUInt32(c.ToString()));
+                returnstr += string.Format("{0:X2} ", c);
             }
             return returnstr;
         }
@@ -434,7 +433,7 @@ namespace ECAT_FWDOWNLOAD
                 // looked at.
                 if (this.COM_InputbufferPtr >= 6)
                 {
-                    int frameptr = (int)(this.COM_Inputbuffer[1]);
+                    int frameptr = this.COM_Inputbuffer[1];
                     // RS485: [+4] j.  GATEWAY: [+6] e.g. ack .. _RSP .. len .. obj msb .. obj lsb .. si .. crc .. crc
                     //        0----     1        2      3       4       5       6     7       8     9      10     11
                     if (this.COM_Inputbuffer[0] == cACK)
@@ -665,7 +664,7 @@ namespace ECAT_FWDOWNLOAD
             sframe[poslen + 11] = 0x00;  // NC1
             sframe[poslen + 12] = 0xFE;  // NC2 broadcast  0xFE = dis, 0xFF = en
             // 9 DWD EQ (total size 32-bytes, 20-bytes filename max)
-            BUFFER_Fill(sframe, poslen + 13, (uint)(32));   // DWD EQ (const 32)
+            BUFFER_Fill(sframe, poslen + 13, 32);   // DWD EQ (const 32)
             // A DWD SZ (size original file for flash)
             BUFFER_Fill(sframe, poslen + 17, (uint)(FW_FileSize));    // DWD SZ 
             // B DWD CS1 (crc calculation with reflected output in 2 steps is omited)
@@ -789,7 +788,7 @@ namespace ECAT_FWDOWNLOAD
             int i = 0;
             while (i < blocklen)
             {
-                sframe[poslen + 17 + i] = (byte)(block[i]);
+                sframe[poslen + 17 + i] = block[i];
                 i++;
             }
             // Example for a full block with poslen 2: lenframe = 221, user length = 213, frame
@@ -978,7 +977,7 @@ namespace ECAT_FWDOWNLOAD
                 // last; 400 bytes flags the second 200-byte block as last.
                 if (lenremain >= 200)
                 {
-                    buflen = (byte)(200);
+                    buflen = 200;
                     lastblock = (lenremain <= 200);
                 }
                 else
@@ -1024,8 +1023,7 @@ namespace ECAT_FWDOWNLOAD
             {
                 tsProgress.Value += 1;
             }
-            bool result = COM_SendFlashDownloadEndCommand();
-            return result;
+            return COM_SendFlashDownloadEndCommand();
         }
         private void C3MGR2_EnableWindow(bool enable)
         {
