@@ -228,8 +228,8 @@ namespace ECAT_FWDOWNLOAD
         }
         /// <summary>
         /// Called before each send so the handler parses the reply in the matching mode from buffer
-        /// position 0 and the wait ignores a signal left from an earlier reply. It clears 256
-        /// bytes, the size of COM_Inputbuffer.
+        /// position 0 and the wait ignores a signal left from an earlier reply. It clears all of
+        /// COM_Inputbuffer.
         /// </summary>
         public void COM_ResetAnswerVars(COM_MODE commode)
         {
@@ -237,7 +237,7 @@ namespace ECAT_FWDOWNLOAD
             this.comCurrentAnswer = "";
             this.COM_InputbufferPtr = 0;
             COM_WarteAufAntwort.Reset();
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < this.COM_Inputbuffer.Length; i++)
             {
                 this.COM_Inputbuffer[i] = 0x00;
             }
